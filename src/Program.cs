@@ -154,7 +154,7 @@ namespace CertificateGeneratorConsole
             {
                 options.Parse(args);
             }
-            catch (OptionException e)
+            catch (Exception e)
             {
                 Console.Write("Ошибка: ");
                 Console.WriteLine(e.Message);
@@ -201,14 +201,13 @@ namespace CertificateGeneratorConsole
             var options = new OptionSet();
             options.Add("cn=", "Наименование организации.", p => @params.CommonName = p);
             // Enum.Parse is case-sensitive and also accepts numeric strings, so "3" maps to Php; a
-            // bad name throws outside the OptionException handler.
+            // bad name throws, and ParseArgs reports it as an option error.
             options.Add("type=", "Тип организации (Ip, Jp, Php).", p => @params.OrgType = (PurchaserType)Enum.Parse(typeof(PurchaserType), p));
             options.Add("inn=", "ИНН организации.", p => @params.Inn = p);
             options.Add("kpp=", "КПП организации.", p => @params.Kpp = p);
             options.Add("ogrn=", "ОГРН организации.", p => @params.Ogrn = p);
             options.Add("snils=", "СНИЛС.", p => @params.Snils = p);
-            // A non-number throws FormatException, which the OptionException handler in ParseArgs
-            // does not catch.
+            // A non-number throws FormatException, which ParseArgs reports as an option error.
             options.Add("n=", "Количество сертификатов.", p => @params.CertificatesCount = p == null ? 1 : int.Parse(p));
             options.Add("gn=", "Имена пользователей).", p => ParseDictionary(p, @params.GivenNames));
             options.Add("sn=", "Фамилии пользователей).", p => ParseDictionary(p, @params.Surnames));

@@ -46,6 +46,7 @@ namespace CertificateGeneratorConsole.Tests
 
         [Theory]
         [InlineData("--cn")]
+        [InlineData("--type=Foo")]
         public void OptionError_PrintsErrorAndHelpHint(string argument)
         {
             var (code, output) = Run("--sn=1:Иванов", argument);
