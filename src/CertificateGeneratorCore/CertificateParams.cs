@@ -53,7 +53,8 @@ namespace CertificateGeneratorCore
         /// </summary>
         public string GenerateInn(bool isJuridicalPerson)
         {
-            return AppendInnCheckDigits(RandomDigits(isJuridicalPerson ? 9 : 10), isJuridicalPerson ? 10 : 12);
+            var length = isJuridicalPerson ? 10 : 12;
+            return WithInnCheckDigits(RandomDigits(length), length);
         }
 
         /// <summary>
@@ -93,7 +94,7 @@ namespace CertificateGeneratorCore
             if (string.IsNullOrEmpty(Surname)) errors.Add("Не указана фамилия сотрудника");
 
             var innLength = IsJurdiaclPerson ? 10 : 12;
-            if (!IsDigits(Inn, innLength) || Inn != AppendInnCheckDigits(Inn.Substring(0, IsJurdiaclPerson ? 9 : 10), innLength))
+            if (!IsDigits(Inn, innLength) || Inn != WithInnCheckDigits(Inn, innLength))
                 errors.Add(String.Format("Неверный ИНН {0}: ожидается {1} цифр с верными контрольными цифрами", Inn, innLength));
 
             if (IsJurdiaclPerson && !IsDigits(Kpp, 9)) errors.Add(String.Format("Неверный КПП {0}: ожидается 9 цифр", Kpp));
@@ -119,20 +120,21 @@ namespace CertificateGeneratorCore
         }
 
         /// <summary>
-        /// Appends INN check digits to the body until it has the given length; each digit is the
-        /// weighted sum of the digits before it mod 11 mod 10.
+        /// Keeps the first 9 digits of a 10-digit INN, or 10 of a 12-digit one, and appends the check
+        /// digits; each is the weighted sum of the digits before it mod 11 mod 10.
         /// </summary>
-        private static string AppendInnCheckDigits(string body, int length)
+        private static string WithInnCheckDigits(string digits, int length)
         {
-            while (body.Length < length)
+            var inn = digits.Substring(0, length == 10 ? 9 : 10);
+            while (inn.Length < length)
             {
-                var offset = InnWeights.Length - body.Length;
+                var offset = InnWeights.Length - inn.Length;
                 var sum = 0;
-                for (var i = 0; i < body.Length; i++) sum += (body[i] - '0') * InnWeights[offset + i];
-                body += sum % 11 % 10;
+                for (var i = 0; i < inn.Length; i++) sum += (inn[i] - '0') * InnWeights[offset + i];
+                inn += sum % 11 % 10;
             }
 
-            return body;
+            return inn;
         }
 
         /// <summary>

@@ -111,7 +111,7 @@ namespace CertificateGeneratorConsole.Tests
         [InlineData("Php", "FullRtsWithoutSignature", "1.2.643.6.3.1.2.2", "1.2.643.6.3.1.4.3")]
         public void Generation_FollowsTypeAndPreset(string type, string preset, string participantOid, string missingRoleOid)
         {
-            var (code, _) = Run("--cn=ИП Тест", "--type=" + type, "--inn=random", "--kpp=random", "--ogrn=random", "--snils=random",
+            var (code, _) = Run("--cn=Тест", "--type=" + type, "--inn=random", "--kpp=random", "--ogrn=random", "--snils=random",
                 "--sn=1:Иванов", "--roles=1:" + preset);
 
             Assert.Equal(0, code);
