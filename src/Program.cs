@@ -33,7 +33,7 @@ namespace CertificateGeneratorConsole
             if (ValidateParams(out message, @params) == false)
             {
                 Console.WriteLine("Ошибка при валидации вводимых параметров: {0}.", message);
-                return 0;
+                return 1;
             }
 
             try

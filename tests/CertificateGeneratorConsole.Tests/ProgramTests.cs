@@ -59,8 +59,9 @@ namespace CertificateGeneratorConsole.Tests
         [Fact]
         public void InputCheck_ListsEveryProblemAtOnce()
         {
-            var (_, output) = Run("--n=2", "--sn=1:Иванов");
+            var (code, output) = Run("--n=2", "--sn=1:Иванов");
 
+            Assert.Equal(1, code);
             Assert.StartsWith("Ошибка при валидации вводимых параметров: ", output);
             foreach (var problem in new[] { "наименование организации", "ИНН", "КПП", "ОГРН", "СНИЛС", "тип организации", "порядковым номером 2" })
                 Assert.Contains(problem, output);
