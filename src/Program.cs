@@ -63,11 +63,11 @@ namespace CertificateGeneratorConsole
             certificateParams.IsTradeMember = true;
             certificateParams.IsParticipantOfPlacementOfOrder = true;
             certificateParams.IsIpPerson = @params.OrgType == PurchaserType.Ip;
-            certificateParams.IsJurdiaclPerson = @params.OrgType == PurchaserType.Jp;
+            certificateParams.IsJuridicalPerson = @params.OrgType == PurchaserType.Jp;
 
             // The generator is told whether the organisation is a legal entity, so a random INN
             // follows the type.
-            certificateParams.Inn = @params.Inn == Params.Random ? certificateParams.GenerateInn(certificateParams.IsJurdiaclPerson) : @params.Inn;
+            certificateParams.Inn = @params.Inn == Params.Random ? certificateParams.GenerateInn(certificateParams.IsJuridicalPerson) : @params.Inn;
 
             // Only legal entities get a KPP; for other types the Kpp value passes validation but
             // is not used.

@@ -40,7 +40,7 @@ namespace CertificateGeneratorCore
 
         public bool IsIpPerson { get; set; }
 
-        public bool IsJurdiaclPerson { get; set; }
+        public bool IsJuridicalPerson { get; set; }
 
         public bool IsAuthorizedExpert { get; set; }
 
@@ -93,14 +93,14 @@ namespace CertificateGeneratorCore
             if (string.IsNullOrEmpty(Organization)) errors.Add("Не указано наименование организации");
             if (string.IsNullOrEmpty(Surname)) errors.Add("Не указана фамилия сотрудника");
 
-            var innLength = IsJurdiaclPerson ? 10 : 12;
+            var innLength = IsJuridicalPerson ? 10 : 12;
             if (!IsDigits(Inn, innLength) || Inn != WithInnCheckDigits(Inn, innLength))
                 errors.Add(String.Format("Неверный ИНН {0}: ожидается {1} цифр с верными контрольными цифрами", Inn, innLength));
 
-            if (IsJurdiaclPerson && !IsDigits(Kpp, 9)) errors.Add(String.Format("Неверный КПП {0}: ожидается 9 цифр", Kpp));
+            if (IsJuridicalPerson && !IsDigits(Kpp, 9)) errors.Add(String.Format("Неверный КПП {0}: ожидается 9 цифр", Kpp));
 
             // Php gets no OGRN.
-            if (IsJurdiaclPerson || IsIpPerson)
+            if (IsJuridicalPerson || IsIpPerson)
             {
                 var ogrnLength = IsIpPerson ? 15 : 13;
                 if (!IsDigits(Ogrn, ogrnLength) || Ogrn[ogrnLength - 1] - '0' != OgrnCheckDigit(Ogrn.Substring(0, ogrnLength - 1)))

@@ -68,7 +68,7 @@ namespace CertificateGeneratorCore
             usages.Add(new Oid("1.3.6.1.5.5.7.3.4"));
             if (certificateParams.IsTradeMember) usages.Add(new Oid("1.2.643.6.3"));
             if (certificateParams.IsUseOnFederalTrading) usages.Add(new Oid("1.2.643.6.3.1.1"));
-            usages.Add(new Oid(certificateParams.IsJurdiaclPerson ? "1.2.643.6.3.1.2.1" : certificateParams.IsIpPerson ? "1.2.643.6.3.1.2.3" : "1.2.643.6.3.1.2.2"));
+            usages.Add(new Oid(certificateParams.IsJuridicalPerson ? "1.2.643.6.3.1.2.1" : certificateParams.IsIpPerson ? "1.2.643.6.3.1.2.3" : "1.2.643.6.3.1.2.2"));
             if (certificateParams.IsParticipantOfPlacementOfOrder) usages.Add(new Oid("1.2.643.6.3.1.3.1"));
             if (certificateParams.IsAdministratorOfOrganization) usages.Add(new Oid("1.2.643.6.3.1.4.1"));
             if (certificateParams.IsAuthorizedExpert) usages.Add(new Oid("1.2.643.6.3.1.4.2"));

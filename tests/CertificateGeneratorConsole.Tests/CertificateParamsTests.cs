@@ -9,7 +9,7 @@ namespace CertificateGeneratorConsole.Tests
         {
             return new CertificateParams
             {
-                Organization = "ООО Тест", Surname = "Иванов", IsJurdiaclPerson = type == "Jp", IsIpPerson = type == "Ip",
+                Organization = "ООО Тест", Surname = "Иванов", IsJuridicalPerson = type == "Jp", IsIpPerson = type == "Ip",
                 Inn = inn, Kpp = kpp, Ogrn = ogrn, Snils = snils
             };
         }

@@ -93,7 +93,7 @@ namespace CertificateGeneratorConsole.Tests
             Assert.StartsWith("00", subject["1.2.643.3.131.1.1"]);
             var numbers = new CertificateParams
             {
-                Organization = "ООО Тест", Surname = "Иванов", IsJurdiaclPerson = true, Inn = subject["1.2.643.3.131.1.1"].Substring(2),
+                Organization = "ООО Тест", Surname = "Иванов", IsJuridicalPerson = true, Inn = subject["1.2.643.3.131.1.1"].Substring(2),
                 Kpp = subject["1.2.840.113549.1.9.2"].Split('/')[1].Substring(4), Ogrn = subject["1.2.643.100.1"], Snils = subject["1.2.643.100.3"]
             };
             Assert.Equal(String.Format("INN={0}/KPP={1}/OGRN={2}", numbers.Inn, numbers.Kpp, numbers.Ogrn), subject["1.2.840.113549.1.9.2"]);
