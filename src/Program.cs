@@ -87,8 +87,8 @@ namespace CertificateGeneratorConsole
 
                 // Surnames[i] cannot throw here because validation checked keys
                 // 1..CertificatesCount; a missing given name falls back to a placeholder.
-                certificateParams.Surname = String.Format("{0}", @params.Surnames[i]);
-                certificateParams.GivenName = @params.GivenNames.ContainsKey(i) ? String.Format("{0}", @params.GivenNames[i]) : "Имя Отчество";
+                certificateParams.Surname = @params.Surnames[i];
+                certificateParams.GivenName = @params.GivenNames.ContainsKey(i) ? @params.GivenNames[i] : "Имя Отчество";
                 PurchaserRolePreset? foundRolePreset = @params.Roles.ContainsKey(i) ? @params.Roles[i] : (PurchaserRolePreset?) null;
                 
                 ProcessRoles(certificateParams, foundRolePreset);
