@@ -89,7 +89,7 @@ namespace CertificateGeneratorConsole
                 // 1..CertificatesCount; a missing given name falls back to a placeholder.
                 certificateParams.Surname = @params.Surnames[i];
                 certificateParams.GivenName = @params.GivenNames.ContainsKey(i) ? @params.GivenNames[i] : "Имя Отчество";
-                PurchaserRolePreset? foundRolePreset = @params.Roles.ContainsKey(i) ? @params.Roles[i] : (PurchaserRolePreset?) null;
+                PurchaserRolePreset? foundRolePreset = @params.Roles.ContainsKey(i) ? @params.Roles[i] : null;
                 
                 ProcessRoles(certificateParams, foundRolePreset);
 
