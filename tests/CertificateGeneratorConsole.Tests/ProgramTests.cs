@@ -10,8 +10,8 @@ using Xunit;
 namespace CertificateGeneratorConsole.Tests
 {
     /// <summary>
-    /// The jobs, through the program's own Main. One class, so its tests, which capture Console,
-    /// never run in parallel; each removes the certificates it added to the store.
+    /// What the program does, run through its own Main. One class, so its tests, which capture
+    /// Console, never run in parallel; each removes the certificates it added to the store.
     /// </summary>
     public class ProgramTests : IDisposable
     {
